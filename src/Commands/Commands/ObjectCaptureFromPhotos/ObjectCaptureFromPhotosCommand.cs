@@ -534,11 +534,11 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
       });
 
       var result = ProgressForm.ShowModal();
-      if (result == Result.Cancel)
+      if (result != Result.Success)
       {
         // Cancelling makes the wait loop in RunPhotogrammetryProcess kill the external process.
         tokenSource.Cancel();
-        return Result.Cancel;
+        return result;
       }
 
       // Make sure Rhino's temporary files are removed, otherwise Rhino will
