@@ -367,8 +367,7 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
 
       // Prompt user to select folder containing photos
       var selectDialog = new SelectFolderDialog { Title = Localization.LocalizeString("Select folder containing input photos", 2272) };
-      // If the dialog is dismissed, InputPath keeps any folder from an earlier run of this command
-      // instance.
+      InputPath = null;
       if (selectDialog.ShowDialog(RhinoEtoApp.MainWindow) == DialogResult.Ok)
       {
         InputPath = selectDialog.Directory;
