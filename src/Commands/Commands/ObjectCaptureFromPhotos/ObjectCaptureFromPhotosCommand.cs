@@ -580,22 +580,25 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
       // 1002
       if (value == 1002)
       {
-        // If no file matches, modelFileName is null and Path.Combine throws; the Progress callback
-        // does not catch that.
+        // The tool may report completion before the mesh file is in the output folder.
         string[] modelFiles = Directory.GetFiles(OutputPath, "baked_mesh*.obj");
         string modelFileName = modelFiles.FirstOrDefault();
 
-        string filePath = Path.Combine(OutputPath, modelFileName);
-        // Deadline 30 seconds from now; after it passes, the dialog is closed but the loop keeps
-        // polling on the UI thread.
+        // Deadline 30 seconds from now; after it passes, the dialog is closed with Failure.
         DateTime startedWaiting = DateTime.Now.Add(TimeSpan.FromSeconds(30));
-        while (!File.Exists(filePath))
+        while (modelFileName == null)
         {
           if (DateTime.Now > startedWaiting)
+          {
             ProgressForm.Close(Result.Failure);
+            return;
+          }
 
           Thread.Sleep(100);
+          modelFileName = Directory.GetFiles(OutputPath, "baked_mesh*.obj").FirstOrDefault();
         }
+
+        string filePath = Path.Combine(OutputPath, modelFileName);
 
         FileReadOptions readOptions = new FileReadOptions
         {
