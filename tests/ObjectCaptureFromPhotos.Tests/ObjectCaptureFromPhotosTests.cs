@@ -95,7 +95,7 @@ namespace ObjectCaptureFromPhotos.Tests
     }
 
     [Fact]
-    public void FolderWithoutEnoughPhotosOfOneKindIsRefused()
+    public void FolderWithoutEnoughPhotosIsRefused()
     {
       var output = Run("ObjectCaptureFromPhotos", PhotoFolder(0, ".png", Png) + "\n", out bool success);
       Assert.False(success);
@@ -105,7 +105,7 @@ namespace ObjectCaptureFromPhotos.Tests
       Assert.False(success);
       Assert.DoesNotContain("supported image formats", output);
 
-      var mixed = PhotoFolder(10, ".jpg", Jpeg, PhotoFolder(10, ".png", Png));
+      var mixed = PhotoFolder(9, ".jpg", Jpeg, PhotoFolder(10, ".png", Png));
       output = Run("-ObjectCaptureFromPhotos", mixed + "\n", out success);
       Assert.False(success);
       Assert.Contains("The folder you selected must contain at least 20 supported photos.", output);

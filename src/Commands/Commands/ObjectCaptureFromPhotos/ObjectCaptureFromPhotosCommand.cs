@@ -407,15 +407,13 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
         return Rhino.Commands.Result.Failure;
       }
 
-      // The 20-photo minimum must be met by one extension alone; 10 PNG plus 10 JPG files fail.
+      // The 20-photo minimum counts the supported photos of all extensions together.
       int minPhotos = 20;
 
-      bool hasEnoughPngFiles = Directory.GetFiles(InputPath, "*.png").Length >= minPhotos;
-      bool hasEnoughubcmFiles = Directory.GetFiles(InputPath, "*.jpg").Length >= minPhotos;
-      bool hasEnoughJpegFiles = Directory.GetFiles(InputPath, "*.jpeg").Length >= minPhotos;
-      bool hasEnoughHeicFiles = Directory.GetFiles(InputPath, "*.heic").Length >= minPhotos;
+      int photoCount = Directory.GetFiles(InputPath, "*.png").Length + Directory.GetFiles(InputPath, "*.jpg").Length
+        + Directory.GetFiles(InputPath, "*.jpeg").Length + Directory.GetFiles(InputPath, "*.heic").Length;
 
-      if (!hasEnoughPngFiles && !hasEnoughubcmFiles && !hasEnoughJpegFiles && !hasEnoughHeicFiles)
+      if (photoCount < minPhotos)
       {
         var noSupportMessage = string.Format(Localization.LocalizeString("The folder you selected must contain at least {0} supported photos. Supported formats are HEIC, JPG, and PNG.", "Error message in ObjectCaptureFromPhotos when folder does not contain enough images.", 2274), minPhotos.ToString());
         if (mode == Rhino.Commands.RunMode.Interactive)
