@@ -186,12 +186,12 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
 
       try
       {
-        string str = "-x Photogrammetry";
+        string arguments = "-x Photogrammetry";
 
         using (Process process = new Process())
         {
           process.StartInfo.FileName = "test";
-          process.StartInfo.Arguments = str;
+          process.StartInfo.Arguments = arguments;
 
           process.StartInfo.WorkingDirectory = ExecutingPluginPath;
 
@@ -227,14 +227,14 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
     {
       try
       {
-        string str = "-c \"chmod +x Photogrammetry\"";
-        RhinoApp.WriteLine(str);
+        string arguments = "-c \"chmod +x Photogrammetry\"";
+        RhinoApp.WriteLine(arguments);
 
         using (Process process = new Process())
         {
           process.StartInfo.FileName = "/bin/bash";
           process.StartInfo.WorkingDirectory = ExecutingPluginPath;
-          process.StartInfo.Arguments = str;
+          process.StartInfo.Arguments = arguments;
           process.StartInfo.CreateNoWindow = true;
           process.StartInfo.RedirectStandardOutput = false;
 
@@ -262,7 +262,7 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
       string osName;
       Version osVersion;
       Rhino.Runtime.HostUtils.GetCurrentProcessInfo(out osName, out osVersion);
-      bool isSufficientBigSur = false; // flag to enable command
+      bool isMontereyOrLater = false; // flag to enable command
       // Major here is the host's version value; below 8 the OS version is read from sw_vers, and 8
       // or above it comes from Environment.OSVersion.
       if (osVersion.Major < 8) // macOS & Rhino 7
@@ -288,7 +288,7 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
             {
               var version = process.StandardOutput.ReadLine();
               if (System.Version.TryParse(version, out Version parsedVersion))
-                isSufficientBigSur = parsedVersion.Major >= 12;
+                isMontereyOrLater = parsedVersion.Major >= 12;
             }
 
             process.WaitForExit();
@@ -300,10 +300,10 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
       }
       else // macOS & Rhino 8
       {
-        isSufficientBigSur = Environment.OSVersion.Version.Major >= 12;
+        isMontereyOrLater = Environment.OSVersion.Version.Major >= 12;
       }
 
-      if (!isSufficientBigSur)
+      if (!isMontereyOrLater)
       {
         var noSupportMessage = Localization.LocalizeString("ObjectCaptureFromPhotos requires macOS Monterey 12.0.1 or later.", "Error message in ObjectCaptureFromPhotos command when macOS is not current.", 2270);
         if (mode== Rhino.Commands.RunMode.Interactive)
@@ -378,11 +378,11 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
         return Result.Failure;
       }
 
-      string dateStamp = "ObjectCapture-";
+      string folderPrefix = "ObjectCapture-";
       string guidStamp = Guid.NewGuid().ToString();
-      string folderPath = dateStamp + guidStamp;
+      string folderName = folderPrefix + guidStamp;
 
-      OutputPath = System.IO.Path.Combine(TempFolderPath, folderPath);
+      OutputPath = System.IO.Path.Combine(TempFolderPath, folderName);
       // The output folder is created before the image checks, so a rejected folder still leaves an
       // empty temp folder behind.
       Directory.CreateDirectory(OutputPath);
@@ -583,10 +583,10 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
         string modelFileName = modelFiles.FirstOrDefault();
 
         // Deadline 30 seconds from now; after it passes, the dialog is closed with Failure.
-        DateTime startedWaiting = DateTime.Now.Add(TimeSpan.FromSeconds(30));
+        DateTime waitDeadline = DateTime.Now.Add(TimeSpan.FromSeconds(30));
         while (modelFileName == null)
         {
-          if (DateTime.Now > startedWaiting)
+          if (DateTime.Now > waitDeadline)
           {
             ProgressForm.Close(Result.Failure);
             return;
