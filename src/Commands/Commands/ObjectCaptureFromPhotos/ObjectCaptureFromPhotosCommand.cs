@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.SymbolStore;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Policy;
 using System.Threading;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -107,8 +105,7 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
         string codeBase = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
         UriBuilder uri = new UriBuilder(codeBase);
         string path = Uri.UnescapeDataString(uri.Path);
-        string url = System.IO.Path.GetDirectoryName(path);
-        return url;
+        return System.IO.Path.GetDirectoryName(path);
       }
     }
 
@@ -656,7 +653,7 @@ namespace Commands.Commands.ObjectCaptureFromPhotos
               {
                 if (e.Data != null)
                 {
-                  string data = e.Data.ToString();
+                  string data = e.Data;
                   Console.WriteLine(data);
 
                   // Update progress
